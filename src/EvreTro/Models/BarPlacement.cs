@@ -1,0 +1,7 @@
+namespace EvreTro.Models;
+
+public enum BarPlacement
+{
+    Bottom,
+    Top
+}

@@ -1,0 +1,8 @@
+namespace EvreTro.Models;
+
+public enum LoopMode
+{
+    None,
+    One,
+    All
+}

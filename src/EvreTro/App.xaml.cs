@@ -92,6 +92,7 @@ public partial class App : Application
         }
         MainWindow = window;
         window.Show();
+        window.OpenExternalFiles(e.Args);
 
         if (_singleInstanceMutex != null)
         {

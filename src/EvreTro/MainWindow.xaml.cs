@@ -856,7 +856,7 @@ public partial class MainWindow : Window
         SaveSettings();
         if (_downloads is not null)
         {
-            // Saves the queue; an interrupted download resumes at the next start.
+            // Stops and saves the queue; its jobs come back paused at the next start.
             try { await _downloads.ShutdownAsync(); }
             catch (Exception ex) { StartupLog.Append("downloads.shutdown", ex); }
         }

@@ -860,13 +860,14 @@ public partial class MainWindow : Window
             try { await _downloads.ShutdownAsync(); }
             catch (Exception ex) { StartupLog.Append("downloads.shutdown", ex); }
         }
+        // Owned windows close with this one: nothing may show them again.
+        _timer.Stop();
         _closeReady = true;
         Close();
     }
 
     protected override void OnClosed(EventArgs e)
     {
-        _timer.Stop();
         _watchdog.Dispose();
         LocalizationManager.Instance.CultureChanged -= OnCultureChanged;
         _player.Dispose();

@@ -38,6 +38,4 @@ public sealed class DownloadJob : INotifyPropertyChanged
 
     /// <summary>Tells bindings that any property (and the localized state text) may have changed.</summary>
     public void Refresh() => PropertyChanged?.Invoke(this, AllChanged);
-
-    public override string ToString() => Title;
 }

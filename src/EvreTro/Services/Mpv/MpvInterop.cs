@@ -66,7 +66,6 @@ internal enum MpvFormat
 /// <summary>mpv_event_id (only the events handled here).</summary>
 internal enum MpvEventId
 {
-    None = 0,
     Shutdown = 1,
     CommandReply = 5,
     EndFile = 7,
@@ -75,14 +74,12 @@ internal enum MpvEventId
     PropertyChange = 22
 }
 
-/// <summary>mpv_end_file_reason.</summary>
+/// <summary>mpv_end_file_reason (only the reasons handled here).</summary>
 internal enum MpvEndFileReason
 {
     Eof = 0,
     Stop = 2,
-    Quit = 3,
-    Error = 4,
-    Redirect = 5
+    Error = 4
 }
 
 /// <summary>struct mpv_event.</summary>

@@ -163,6 +163,17 @@ public sealed class MediaPlayerService : System.ComponentModel.INotifyPropertyCh
                         // 새 미디어 로드 완료 — 경로 갱신
                         _loadedPath = GetString("path");
                         _hasMedia = true;
+                        // 관찰 속성은 값이 바뀔 때만 오므로 새 파일의 seekable·duration을 직접 읽는다
+                        int seekable = 0;
+                        MpvInterop.mpv_get_property(_ctx, "seekable", MpvFormat.Flag, (IntPtr)(&seekable));
+                        _seekable = seekable != 0;
+                        _durationSec = GetDouble("duration");
+                        if (_durationSec > 0)
+                        {
+                            _chapters = FetchChapters();
+                            OnPropertyChanged(nameof(Length));
+                            LengthAvailable?.Invoke(this, EventArgs.Empty);
+                        }
                         PlayingChanged?.Invoke(this, EventArgs.Empty);
                         break;
 

@@ -33,5 +33,10 @@ public class ResumeStoreTests
         new ResumeStore(sync).Save(Video("pc2", "video"), TimeSpan.FromSeconds(5), segment);
         entry = new ResumeStore(sync).Find(Video("pc1", "video"));
         Assert.Equal((5_000L, (long?)null, (long?)null), (entry!.PositionMs, entry.RepeatStartMs, entry.RepeatEndMs));
+
+        // resume.json briefly locked by the sync client: the save fails (the window logs it), the list stays.
+        using (new FileStream(Path.Combine(sync, "resume.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => new ResumeStore(sync).Save(Video("pc3", "another video"), TimeSpan.FromSeconds(7), segment));
+        Assert.Equal(5_000L, new ResumeStore(sync).Find(Video("pc1", "video"))!.PositionMs);
     }
 }

@@ -37,7 +37,7 @@ public sealed class ResumeStore
     public void Save(string filePath, TimeSpan position, RepeatSegment segment)
     {
         var key = KeyOf(filePath);
-        var entries = Load();
+        var entries = Load(forSave: true);
         entries.RemoveAll(e => e.Key == key);
         entries.Insert(0, new ResumeEntry
         {
@@ -51,13 +51,14 @@ public sealed class ResumeStore
         AtomicFile.WriteAllText(_path, JsonSerializer.Serialize(entries.OrderByDescending(e => e.UpdatedUnixMs).Take(MaxEntries)));
     }
 
-    private List<ResumeEntry> Load()
+    /// <summary>For a save, a file that can't be read now throws, so the others' positions are not overwritten.</summary>
+    private List<ResumeEntry> Load(bool forSave = false)
     {
         try
         {
             return File.Exists(_path) ? JsonSerializer.Deserialize<List<ResumeEntry>>(File.ReadAllText(_path)) ?? new() : new();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is JsonException || !forSave && ex is IOException or UnauthorizedAccessException)
         {
             StartupLog.Append("resume.load", ex);
             return new();

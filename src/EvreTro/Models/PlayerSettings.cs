@@ -37,7 +37,7 @@ public sealed class PlayerSettings
     /// <summary>Theme code (<see cref="EvreTro.Services.ThemeService"/>), e.g. "bluedark".</summary>
     public string Theme { get; set; } = "bluedark";
 
-    /// <summary>UI language code (<see cref="EvreTro.Services.Localizer"/>).</summary>
+    /// <summary>UI language code (<see cref="EvreTro.Localization.LocalizationManager"/>).</summary>
     public string? Language { get; set; }
 
     /// <summary>Controls-profile revision the user has been migrated to (0 = pre-customization defaults).</summary>

@@ -23,7 +23,7 @@ public static class WindowSizingService
     /// <paramref name="workAreaWidth"/>/<paramref name="workAreaHeight"/> are in
     /// the same logical units the window sizes in. The caller is responsible for
     /// converting the monitor's physical pixels into those (see
-    /// <see cref="EvreTro.Views.DpiUtils"/>).
+    /// <c>MainWindow.SizeToVideo</c>).
     /// </summary>
     public static (int width, int height) CalculateScaledSize(
         int videoWidth, int videoHeight, double scale, int workAreaWidth, int workAreaHeight)

@@ -51,7 +51,7 @@ public static class WindowSizingService
         {
             // Scale up so the smaller axis meets its minimum (preserving aspect);
             // the larger axis then exceeds the minimum on its own
-            double cover = Math.Max(640.0 / videoWidth, 360.0 / videoHeight);
+            double cover = Math.Max((double)MinWidth / videoWidth, (double)MinHeight / videoHeight);
             width = (int)Math.Round(videoWidth * cover);
             height = (int)Math.Round(videoHeight * cover);
 
@@ -89,7 +89,7 @@ public static class WindowSizingService
 
         if (width < MinWidth || height < MinHeight)
         {
-            double cover = Math.Max(640.0 / videoWidth, 360.0 / videoHeight);
+            double cover = Math.Max((double)MinWidth / videoWidth, (double)MinHeight / videoHeight);
             width = (int)Math.Round(videoWidth * cover);
             height = (int)Math.Round(videoHeight * cover);
             if (width > workAreaWidth) width = workAreaWidth;

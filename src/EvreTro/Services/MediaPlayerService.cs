@@ -67,8 +67,7 @@ public sealed class MediaPlayerService : System.ComponentModel.INotifyPropertyCh
     private volatile IReadOnlyList<(double Seconds, string Title)> _chapters
         = Array.Empty<(double, string)>();
 
-    private static readonly System.Globalization.CultureInfo Inv
-        = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public MediaPlayerService()
     {
@@ -412,7 +411,7 @@ public sealed class MediaPlayerService : System.ComponentModel.INotifyPropertyCh
     public void Pause() { if (_initialized && !_disposed) Command(ReplyGeneric, "set", "pause", "yes"); }
 
     /// <summary>일시정지 ↔ 재생 전환</summary>
-        public void TogglePlay()
+    public void TogglePlay()
     {
         if (_initialized) Command(ReplyGeneric, "cycle", "pause");
     }

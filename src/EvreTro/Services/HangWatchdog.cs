@@ -63,7 +63,6 @@ public sealed class HangWatchdog : IDisposable
         long lastWake = Environment.TickCount64;
         while (_running)
         {
-            string? path;
             Thread.Sleep(500);
             var now = Environment.TickCount64;
             // If this thread itself was delayed by a scheduling gap (machine suspend,
@@ -100,7 +99,7 @@ public sealed class HangWatchdog : IDisposable
             _lastDumpTicks = now;
             _dumpsWritten++;
 
-            path = TryWriteDump(stalled);
+            var path = TryWriteDump(stalled);
             if (path != null)
             {
                 try

@@ -32,7 +32,7 @@ public static class FileScanner
         }, ct);
 
     /// <summary>
-    /// Enumerates supported videos next to <paramref name="filePath"/> (video subtitle flow when the file is not explorer-selected).
+    /// Enumerates supported videos next to <paramref name="filePath"/> (a single opened file brings the rest of its folder).
     /// Does not include nested folders.
     /// </summary>
     public static List<string> GetSupportedFilesInSameFolder(string filePath, CancellationToken ct = default)
